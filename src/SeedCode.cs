@@ -49,9 +49,9 @@ public static class SeedCode
     }
 
     public static string Encode(Params p) {
-        // Packs a 60-bit word: seed in bits 0-31, chapter mask from bit 41 and a 12-bit pool hash
-        // at bits 48-59; twelve 5-bit digits cover exactly 60 bits.
-        ulong w = p.Seed | ((ulong)p.VanillaMask << 41) | ((ulong)(p.PoolHash & 0xFFF) << 48);
+        // Packs a 60-bit word: seed in bits 0-31, an 8-bit chapter mask at bits 40-47 and a 12-bit
+        // pool hash at bits 48-59; twelve 5-bit digits cover exactly 60 bits.
+        ulong w = p.Seed | ((ulong)p.VanillaMask << 40) | ((ulong)(p.PoolHash & 0xFFF) << 48);
         var sb = new StringBuilder();
         for (var i = 0; i < 12; i++) { sb.Insert(0, Alphabet[(int)(w & 31)]); w >>= 5; }
         var s = sb.ToString();
@@ -73,8 +73,8 @@ public static class SeedCode
             w = (w << 5) | (uint)d; n++;
         }
         if (n != 12) return false;
-        // Bits 32-40 are never read, and the mask keeps only seven chapter bits.
-        p.Seed = (uint)(w & 0xFFFFFFFF); p.VanillaMask = (int)((w >> 41) & 0x7F); p.PoolHash = (int)((w >> 48) & 0xFFF);
+        // Bits 32-39 are never read; the mask holds one bit for each of the eight vanilla chapters.
+        p.Seed = (uint)(w & 0xFFFFFFFF); p.VanillaMask = (int)((w >> 40) & 0xFF); p.PoolHash = (int)((w >> 48) & 0xFFF);
         return true;
     }
 }
