@@ -20,8 +20,8 @@ public static class Play
     private static Engine engine;
 
     public static TheoGuessrSettings S => TheoGuessrModule.Settings;
-    public static Level Level => Engine.Scene as Level;
-    public static Player Player => Level?.Tracker.GetEntity<Player>();
+    public static Level CurrentLevel => Engine.Scene as Level;
+    public static Player ThePlayer => CurrentLevel?.Tracker.GetEntity<Player>();
     public static Overworld World => Engine.Scene as Overworld;
     public static TextMenu Menu => Engine.Scene.Entities.FindAll<TextMenu>().LastOrDefault();
 
@@ -94,18 +94,18 @@ public static class Play
     {
         OpenScreen();
         Row("Start"); Press(Keys.Enter);
-        Until(() => Hunt.Active && Hunt.State == Hunt.Phase.Hunt && Player?.StateMachine.State == Player.StNormal);
+        Until(() => Hunt.Active && Hunt.State == Hunt.Phase.Hunt && ThePlayer?.StateMachine.State == Player.StNormal);
     }
 
     /// <summary>Walks onto the target berry (a jump of the player to its spot) and waits until it is collected.</summary>
     public static void CollectTarget()
     {
-        Until(() => Hunt.State == Hunt.Phase.Hunt && Player?.StateMachine.State == Player.StNormal);
+        Until(() => Hunt.State == Hunt.Phase.Hunt && ThePlayer?.StateMachine.State == Player.StNormal);
         int found = Hunt.Splits.Count;
-        Player.Position = Hunt.Current.Pos;
+        ThePlayer.Position = Hunt.Current.Pos;
         Until(() => Hunt.Splits.Count > found);
     }
 
     /// <summary>Past the countdown to the next berry's hunt.</summary>
-    public static void NextBerry() => Until(() => Hunt.State == Hunt.Phase.Hunt && Player?.StateMachine.State == Player.StNormal && Hunt.Splits.Count == Hunt.Index);
+    public static void NextBerry() => Until(() => Hunt.State == Hunt.Phase.Hunt && ThePlayer?.StateMachine.State == Player.StNormal && Hunt.Splits.Count == Hunt.Index);
 }
