@@ -208,7 +208,8 @@ public class Level : Scene
     {
         if (!Paused && !PauseLock && Wipe == null && Input.Pause.Pressed)
         {
-            Input.Pause.ConsumePress();
+            // The same press must not reach the pause menu, which joins the scene this frame.
+            Input.Pause.ConsumePress(); Input.ESC.ConsumePress(); Input.MenuCancel.ConsumePress();
             Pause();
         }
         UpdateEntities(Paused ? Tags.PauseUpdate : Frozen ? Tags.FrozenUpdate : 0);
@@ -390,6 +391,8 @@ public class Strawberry : Entity
         if (collecting != null) return;
         var level = SceneAs<Level>();
         SaveData.Instance?.AddStrawberry(level.Session.Area, ID, Golden);
+        // A collect finishes even when the level freezes meanwhile.
+        Tag |= Tags.FrozenUpdate;
         collecting = new Coroutine(CollectRoutine(0));
     }
 
