@@ -56,6 +56,18 @@ public class HuntTests
     }
 
     [Fact]
+    public void NearTheTargetTheLastTenSecondsGrantOvertime()
+    {
+        Fresh(s => { s.Length = 2; s.SeriesMinutes = 5; });
+        StartRun();
+        ThePlayer.Position = Hunt.Current.Pos - new Microsoft.Xna.Framework.Vector2(0, 30);
+        Hunt.Ticks = Hunt.Limit - 10 * System.TimeSpan.TicksPerSecond;
+        Until(() => Hunt.Ticks >= Hunt.Limit + System.TimeSpan.TicksPerSecond, 800);
+        Assert.Equal(Hunt.Phase.Hunt, Hunt.State);
+        Until(() => Hunt.TimedOut, 300);
+    }
+
+    [Fact]
     public void RecordModeKeepsTheFasterTime()
     {
         Fresh(s => s.Mode = 1);
