@@ -152,7 +152,7 @@ namespace Celeste.Mod.UI
 
         public override void Render()
         {
-            Draw.Rect(360f, 440f, 1200f, 200f, Color.Black * 0.8f);
+            Draw.Rect(360f, 440f, 1200f, 200f, Color.DarkSlateGray * 0.6f);
             ActiveFont.DrawOutline(value + (Scene.RawTimeActive % 1f < 0.5f ? "_" : " "), new Vector2(960f, 540f), new Vector2(0.5f), new Vector2(1.2f), Color.White, 2f, Color.Black);
         }
     }
