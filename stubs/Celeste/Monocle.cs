@@ -172,12 +172,15 @@ public class Scene
     public void Add(Entity e) => Entities.Add(e);
     public void Remove(Entity e) => Entities.Remove(e);
 
-    public virtual void Update() => UpdateEntities(0);
-
-    /// <summary>Updates the active entities; with a tag, only those that carry it.</summary>
-    protected void UpdateEntities(int onlyTag)
+    public virtual void Update()
     {
         Entities.UpdateLists();
+        UpdateEntities(0);
+    }
+
+    /// <summary>Updates the active entities, with a tag only those that carry it; what joins meanwhile updates from the next frame.</summary>
+    protected void UpdateEntities(int onlyTag)
+    {
         foreach (var e in Entities.ToList())
             if (e.Scene == this && e.Active && (onlyTag == 0 || e.TagCheck(onlyTag)))
                 e.Update();

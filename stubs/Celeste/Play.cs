@@ -206,10 +206,10 @@ public class Level : Scene
 
     private void UpdateLevel()
     {
+        Entities.UpdateLists();
         if (!Paused && !PauseLock && Wipe == null && Input.Pause.Pressed)
         {
-            // The same press must not reach the pause menu, which joins the scene this frame.
-            Input.Pause.ConsumePress(); Input.ESC.ConsumePress(); Input.MenuCancel.ConsumePress();
+            Input.Pause.ConsumePress();
             Pause();
         }
         UpdateEntities(Paused ? Tags.PauseUpdate : Frozen ? Tags.FrozenUpdate : 0);
