@@ -104,7 +104,7 @@ public static class Content
             foreach (var file in MapFiles(Path.Combine(dir, "Maps")))
             {
                 maps.Add(Split(file.Rel, file.Path, mod));
-                Everest.Content.Map["Maps/" + file.Rel] = new ModAsset { Source = new ModContent { Mod = mod }, PathVirtual = "Maps/" + file.Rel, File = file.Path };
+                Everest.Content.Map["Maps/" + file.Rel] = new ModAsset { Source = new ModContent { Mod = mod } };
             }
         }
         // Vanilla areas keep the number their SID starts with; mod areas follow in SID order.

@@ -53,7 +53,6 @@ namespace Celeste.Mod
     public class ModAsset
     {
         public ModContent Source;
-        public string PathVirtual, File;
     }
 
     public static class Everest

@@ -132,7 +132,6 @@ public class EntityList : IEnumerable<Entity>
     private readonly List<Entity> entities = new(), toAdd = new(), toRemove = new();
     public EntityList(Scene scene) { this.scene = scene; }
 
-    public int Count => entities.Count;
     public void Add(Entity e) { if (!toAdd.Contains(e) && !entities.Contains(e)) toAdd.Add(e); toRemove.Remove(e); }
     public void Remove(Entity e) { if (toAdd.Remove(e)) return; if (entities.Contains(e) && !toRemove.Contains(e)) toRemove.Add(e); }
     public bool Pending(Func<Entity, bool> match) => toAdd.Any(match);
