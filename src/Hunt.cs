@@ -421,7 +421,7 @@ public static class Hunt
         {
             State = Phase.Done;
             DoneChoice = 1;
-            if (S.Mode == 0)
+            if (S.Mode == 0 && !Practice)
                 S.LastRun = Ticks;
             // Index is held on the last target so Current stays valid for the end screen.
             Index = Queue.Count - 1;

@@ -143,7 +143,9 @@ public class OuiAlbum : Oui
             // Copied into locals because the wipe callback runs later, after sel or berries may
             // have changed.
             var list = berries; int i = Ch.Start + sel;
-            new FadeWipe(Scene, false, () => Hunt.StartPractice(list, i));
+            // Practice ends this scene without Leave, so the textures are dropped here; hidden under
+            // the wipe so no later frame loads them again.
+            new FadeWipe(Scene, false, () => { Visible = false; foreach (Texture2D? t in textures.Values) t?.Dispose(); textures.Clear(); Hunt.StartPractice(list, i); });
         }
         else if (Input.MenuCancel.Pressed) { Audio.Play(SFX.ui_main_button_back); Overworld!.Goto<OuiTheoGuessr>(); }
 
